@@ -202,8 +202,8 @@ public sealed class IdentityMod : MelonMod
    if (!NetworkInfo.HasServer || PlayerIDManager.LocalID == null) throw new InvalidOperationException("Rejoindre une session Fusion.");
    if (op != "sync" && clientSession == "") { deferred = op; Notice("Synchronisation avec l’hôte…"); Send("sync"); return; }
    if (op != "sync") Notice(op == "spawn" ? "Demande de sortie envoyée…" : "Enregistrement envoyé…");
-   // Only save and spawn carry the draft profile.
-   IdentityCommand c = new() { Operation = op, Session = clientSession, Profile = op is "save" or "spawn" ? draft : null };
+   // Only save carries the draft profile; a spawn shows the sheet last saved on the host.
+   IdentityCommand c = new() { Operation = op, Session = clientSession, Profile = op == "save" ? draft : null };
    if (NetworkInfo.IsHost) Enqueue(PlayerIDManager.LocalPlatformID, c); else IdentityTransport.Send(c);
   }
   catch (Exception e) { Notice(e.Message); }
@@ -226,7 +226,7 @@ public sealed class IdentityMod : MelonMod
   root.CreateFunction("Photographier mon avatar", Color.cyan, () => portrait.Capture(s => { draft.Photo = s; SaveDraft(); Notice("Photo prête. Enregistre ta fiche pour l’appliquer."); }, Notice));
   // If the read or IdentityRules.Photo throws, the message goes to the status line and SaveDraft
   // is skipped.
-  root.CreateFunction("Importer portrait.jpg (160 × 200)", Color.white, () => { try { draft.Photo = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(directory, "portrait.jpg"))); IdentityRules.Photo(draft.Photo); SaveDraft(); Notice("Photo importée. Enregistre ta fiche."); } catch (Exception e) { Notice(e.Message); } });
+  root.CreateFunction("Importer portrait.jpg (160 × 200)", Color.white, () => { try { string photo = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(directory, "portrait.jpg"))); IdentityRules.Photo(photo); draft.Photo = photo; SaveDraft(); Notice("Photo importée. Enregistre ta fiche."); } catch (Exception e) { Notice(e.Message); } });
   root.CreateFunction("Sortir / rappeler ma carte", Color.green, () => Send("spawn"));
  }
  /// <summary>
@@ -342,7 +342,7 @@ public sealed class IdentityMod : MelonMod
   {
    if (c.Operation == "sync") { To(new IdentityState { Session = session, Scene = scene, Kind = "hello" }, actor); Reply(actor); foreach (ulong o in cards.Keys.ToArray()) if (o != actor) To(State(o), actor); return; }
    if (c.Session != session) throw new InvalidOperationException("Synchroniser avant de réessayer.");
-   rates.TryGetValue(actor, out double last); if (Time.realtimeSinceStartup - last < 0.5) throw new InvalidOperationException("Attendre avant de réessayer.");
+   if (rates.TryGetValue(actor, out double last) && Time.realtimeSinceStartup - last < 0.5) throw new InvalidOperationException("Attendre avant de réessayer.");
    rates[actor] = Time.realtimeSinceStartup;
    // The update is broadcast only when a card exists, so viewers redraw it with the new profile.
    if (c.Operation == "save") { store.Save(actor, c.Profile); Reply(actor, "Fiche enregistrée."); if (cards.ContainsKey(actor)) Broadcast(State(actor)); return; }

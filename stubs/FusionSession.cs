@@ -105,18 +105,20 @@ public static class FusionSession {
     public static void Join(int port) {
         var client = new TcpClient(); client.Connect(IPAddress.Loopback, port); client.NoDelay = true;
         server = new Link { Client = client };
+        // The welcome is awaited here, so the session exists from the first frame on.
+        ReadFrame(server);
         Read(server);
     }
 
+    static void ReadFrame(Link link) {
+        var reader = new BinaryReader(link.Client.GetStream());
+        int length = reader.ReadInt32(); var frame = reader.ReadBytes(length);
+        if (length < 1 || frame.Length < length) throw new EndOfStreamException();
+        inbox.Enqueue((link, (Kind)frame[0], frame[1..]));
+    }
+
     static void Read(Link link) => new Thread(() => {
-        try {
-            var reader = new BinaryReader(link.Client.GetStream());
-            while (true) {
-                int length = reader.ReadInt32(); var frame = reader.ReadBytes(length);
-                if (length < 1 || frame.Length < length) throw new EndOfStreamException();
-                inbox.Enqueue((link, (Kind)frame[0], frame[1..]));
-            }
-        } catch (Exception) { inbox.Enqueue((link, Kind.Left, Array.Empty<byte>())); }
+        try { while (true) ReadFrame(link); } catch (Exception) { inbox.Enqueue((link, Kind.Left, Array.Empty<byte>())); }
     }) { IsBackground = true }.Start();
 
     static byte[] Body(Action<BinaryWriter> write) { var m = new MemoryStream(); using (var w = new BinaryWriter(m)) write(w); return m.ToArray(); }

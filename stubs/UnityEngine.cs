@@ -271,7 +271,7 @@ public enum TextureWrapMode { Repeat, Clamp }
 public enum SpriteMeshType { FullRect, Tight }
 
 public class Camera : Behaviour {
-    static readonly List<Camera> all = new();
+    internal static readonly List<Camera> all = new();
     public Camera() { all.Add(this); }
     public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
     public float fieldOfView { get; set; } = 60;

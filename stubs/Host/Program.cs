@@ -126,6 +126,7 @@ static class Program {
 
     static void Cards() {
         var entities = NetworkEntityManager.IDManager.RegisteredEntities;
+        Console.WriteLine($"entities: {entities.entities.Count}");
         foreach (var (id, entity) in entities.entities.OrderBy(e => e.Key)) {
             var body = entity.MarrowEntity.gameObject;
             var meshes = body.GetComponentsInChildren<MeshRenderer>();

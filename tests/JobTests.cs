@@ -163,6 +163,7 @@ public class JobTests {
     public void PeersStayInStepWhenAPlayerLeavesAndTheLevelChanges() {
         var port = FreePort().ToString();
         using var host = new HostProcess(UserData("ma-fiche.json", HostProcess.Draft), "host", port);
+        host.WaitFor("BoneMenu > Identité RP.");
         using var client = new HostProcess(UserData("ma-fiche.json", HostProcess.Draft.Replace("Dupont", "Martin")), "join", port);
         client.Send("press " + Save, "wait 0.6", "press " + Spawn);
         client.WaitFor("Carte suspendue devant toi");

@@ -11,7 +11,6 @@ using LabFusion.Network;
 using LabFusion.Player;
 using LabFusion.Scene;
 using LabFusion.SDK.Modules;
-using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 using Xunit;
@@ -49,7 +48,7 @@ sealed class InProcess : IDisposable {
 
     public void Run(double seconds) {
         var until = Time.realtimeSinceStartup + seconds;
-        do { FusionSession.Update(); mod.OnUpdate(); Camera.RenderAll(); MelonCoroutines.ResumeEndOfFrame(); Thread.Sleep(16); } while (Time.realtimeSinceStartup < until);
+        do { Program.Frame(mod); Thread.Sleep(16); } while (Time.realtimeSinceStartup < until);
     }
 
     public void Press(params string[] path) {

@@ -43,10 +43,7 @@ static class Program {
         IEnumerator command = null;
         while (true) {
             var started = Time.realtimeSinceStartup;
-            FusionSession.Update();
-            mod.OnUpdate();
-            Camera.RenderAll();
-            MelonCoroutines.ResumeEndOfFrame();
+            Frame(mod);
             if (command != null && !command.MoveNext()) command = null;
             if (command == null && input.TryTake(out var line)) {
                 if (line.Trim() == "quit") break;
@@ -59,6 +56,16 @@ static class Program {
         mod.OnDeinitializeMelon();
         FusionSession.Stop();
         return 0;
+    }
+
+    /// <summary>
+    /// One frame: the Fusion stand-in's update, OnUpdate, then the end of the frame.
+    /// </summary>
+    internal static void Frame(IdentityMod mod) {
+        FusionSession.Update();
+        mod.OnUpdate();
+        Camera.RenderAll();
+        MelonCoroutines.ResumeEndOfFrame();
     }
 
     static int Usage() { Console.Error.WriteLine("Usage: Host --userdata DIR (solo | host PORT | join PORT)"); return 2; }

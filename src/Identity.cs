@@ -161,8 +161,7 @@ public static class IdentityRules
         if (!DateTime.TryParseExact(normalized, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var birth) || birth.Date > today.Date || birth.Year < 1900) throw new InvalidOperationException("Naissance : JJ/MM/AAAA entre 1900 et aujourd’hui.");
         Photo(p.Photo); // throws for invalid JPEG/size before storage
         // The photo is kept as the caller's original base64 string, not re-encoded.
-        var safe = new IdentityProfile { Owner = actor, LastName = Text(p.LastName, 32, true), FirstName = Text(p.FirstName, 32, true), BirthDate = birth.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), BirthPlace = Text(p.BirthPlace, 48, true), Nationality = Text(p.Nationality, 32, true), Sex = Text(p.Sex, 24), Photo = p.Photo ?? "" };
-        return safe;
+        return new IdentityProfile { Owner = actor, LastName = Text(p.LastName, 32, true), FirstName = Text(p.FirstName, 32, true), BirthDate = birth.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), BirthPlace = Text(p.BirthPlace, 48, true), Nationality = Text(p.Nationality, 32, true), Sex = Text(p.Sex, 24), Photo = p.Photo ?? "" };
     }
 }
 

@@ -365,8 +365,7 @@ public sealed class IdentityMod : MelonMod
   foreach (PlayerID p in PlayerIDManager.PlayerIDs)
   {
    if (p == null || !p.IsValid || !NetworkPlayerManager.TryGetPlayer(p.SmallID, out NetworkPlayer np) || !np.HasRig) continue;
-   Hand left = np.RigRefs.LeftHand, right = np.RigRefs.RightHand;
-   foreach (Hand h in new[] { left, right })
+   foreach (Hand h in new[] { np.RigRefs.LeftHand, np.RigRefs.RightHand })
    { GameObject attached = h?.m_CurrentAttachedGO; if (attached != null && (attached == body || attached.transform.IsChildOf(body.transform) || body.transform.IsChildOf(attached.transform))) return true; }
   }
   return false;

@@ -134,7 +134,7 @@ public class TransportTests {
         Assert.Contains("Identité : reçu", p.Log);
         foreach (var dropped in new[] { "joueur 1", "serveur", "octets", "charge", "protocole" }) Assert.DoesNotContain("Identité : " + dropped, p.Log);
         // Job 12 on a client: the cards it was shown get their meshes back.
-        new Il2CppSLZ.Marrow.Warehouse.SpawnableCrateReference("SLZ.BONELAB.Content.Spawnable.PropIDCard").TryGetCrate(out var crate);
+        new Il2CppSLZ.Marrow.Warehouse.SpawnableCrateReference(IdentityMod.Barcode).TryGetCrate(out var crate);
         var meshes = NetworkEntityManager.Register(99, crate.Instantiate(Vector3.zero, Quaternion.identity)).MarrowEntity.gameObject.GetComponentsInChildren<MeshRenderer>();
         InProcess.Receive<IdentityStateMessage>(new IdentityState { Session = session, Scene = scene, Owner = 5, Device = 99, Profile = JsonSerializer.Deserialize<IdentityProfile>(HostProcess.Draft) }, 0, false);
         p.Run(0.5);
